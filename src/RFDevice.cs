@@ -3,14 +3,6 @@
 
     namespace MEASapp
     {
-        public delegate void _ReturnListOfDstsFloat(List<float> DstsFloats);
-        public delegate void ReadyStatus();
-        public delegate void UpdateStatus(string Str);
-        public delegate void b_UpdateStatus(byte[] bts);
-        public delegate void UpdateDstTime(string Distance, string Time);
-        public delegate void _ParseLaserRequest(byte[] pkg);
-        public delegate void _ReturnDstFloat(float flt);
-
         /// <summary>
         /// Rebuilds frames from bytes fed one at a time to ProtocolBuilder. Each frame is
         /// dispatched on its command byte Package[1] to a handler that raises an event.
@@ -79,9 +71,8 @@
             //Расчет дистанции
             private void RequestDistance(byte[] pkg)
             {
-                // This float starts at byte 3, one later than in the other handlers. BitConverter
-                // reads it in machine byte order.
-                byte[] buf = { pkg[3], pkg[4], pkg[5], pkg[6] };
+                // BitConverter reads it in machine byte order.
+                byte[] buf = { pkg[2], pkg[3], pkg[4], pkg[5] };
                 if (OnDistanceUpdate != null)
                     OnDistanceUpdate(BitConverter.ToSingle(buf, 0).ToString());
             }

@@ -1,0 +1,8 @@
+    using System.Windows;
+
+    namespace MEASapp
+    {
+        public partial class App : Application
+        {
+        }
+    }
