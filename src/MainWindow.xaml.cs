@@ -78,25 +78,35 @@ namespace MEASapp
 
         private void RefreshEstimateTimerHandle(object obj, ElapsedEventArgs e)
         {
-
-            // This runs every 10 ms, so about 200 ticks gives the device roughly two seconds to
-            // acknowledge the stop before giving up.
-            CountOfInvokes_Timer_for_StopEstimate++;
-            // Past the limit the timer is stopped, but this tick still sends one more stop command
-            // below.
-            if (CountOfInvokes_Timer_for_StopEstimate > 200)
+            // Ticks come on pool threads and may overlap; a tick that finds another still running
+            // is skipped.
+            if (!System.Threading.Monitor.TryEnter(Timer_for_StopEstimate))
+                return;
+            try
             {
-                Timer_for_StopEstimate.Stop();
-                CountOfInvokes_Timer_for_StopEstimate = 0;
-                MessageBox.Show("Stop Estimate Aborted because not response from object");
+                // This runs every 10 ms, so about 200 ticks gives the device roughly two seconds to
+                // acknowledge the stop before giving up.
+                CountOfInvokes_Timer_for_StopEstimate++;
+                // Past the limit the timer is stopped, but this tick still sends one more stop command
+                // below.
+                if (CountOfInvokes_Timer_for_StopEstimate > 200)
+                {
+                    Timer_for_StopEstimate.Stop();
+                    CountOfInvokes_Timer_for_StopEstimate = 0;
+                    MessageBox.Show("Stop Estimate Aborted because not response from object");
+                }
+                // The stop command is resent on every tick until StopEstimateHandle stops the timer or
+                // a send fails.
+                if (Port.SendBytes(StopEstimateCmd, StopEstimateCmd.Length) != 0)
+                {
+                    Timer_for_StopEstimate.Stop();
+                    CountOfInvokes_Timer_for_StopEstimate = 0;
+                    MessageBox.Show("Stop Estimate Aborted because not smth error with com port");
+                }
             }
-            // The stop command is resent on every tick until StopEstimateHandle stops the timer or
-            // a send fails.
-            if (Port.SendBytes(StopEstimateCmd, StopEstimateCmd.Length) != 0)
+            finally
             {
-                Timer_for_StopEstimate.Stop();
-                CountOfInvokes_Timer_for_StopEstimate = 0;
-                MessageBox.Show("Stop Estimate Aborted because not smth error with com port");
+                System.Threading.Monitor.Exit(Timer_for_StopEstimate);
             }
         }
 

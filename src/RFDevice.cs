@@ -161,12 +161,13 @@
                     StepIndex = 0;
                     return;
                 }
-                // The end marker dispatches whatever Package holds. Package[0] is the first byte
-                // after the start marker and Package[1] the command.
+                // The end marker dispatches the open frame. Package[0] is the first byte after
+                // the start marker and Package[1] the command.
                 if (item == 0x3b)
                 {
+                    if (isPackage)
+                        RaiseProtocolCmd(Package[1], Package);
                     isPackage = false;
-                    RaiseProtocolCmd(Package[1], Package);
                     return;
                 }
                 // The escape only sets a flag. The next data byte is stored complemented, so 0xDB

@@ -164,10 +164,11 @@ namespace MEASapp.Tests
         }
 
         [Fact]
-        public void Builder_unescapes_restarts_and_ignores_unknown_commands()
+        public void Builder_unescapes_restarts_and_ignores_stray_ends_and_unknown_commands()
         {
             Feed(0x24, 0x08, 0x0A, 0x2f, 0xdb, 0x00, 0x00, 0x00, 0x3b);
             Feed(0x24, 0x08, 0x04, 0x11, 0x24, 0x08, 0x0A, 0x00, 0x00, 0x80, 0x3f, 0x3b);
+            Feed(0x3b);
             Feed(0x24, 0x08, 0x55, 0x3b);
             Assert.Equal(new[] { "lable " + BitConverter.ToSingle(B(0x24, 0, 0, 0), 0), "lable " + 1f }, log);
         }
