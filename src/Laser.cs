@@ -60,7 +60,7 @@
             {
                 // A nonzero message[2] means on. The voltage is the float in bytes 3..6.
                 byte[] buf = { message[3], message[4], message[5], message[6] };
-                isOn = message[2] > 0 ? true : false;
+                isOn = message[2] > 0;
                 Voltage = BitConverter.ToSingle(buf, 0);
                 Voltage_str = BitConverter.ToSingle(buf, 0).ToString();
                 if (UpdateDisplay != null)

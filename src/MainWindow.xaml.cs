@@ -117,7 +117,7 @@ namespace MEASapp
             ComList.Items.Clear();
             for (int i = 0; i < Port.PortsList.Length; i++)
             {
-                ComList.Items.Add(Port.PortsList[i].ToString());
+                ComList.Items.Add(Port.PortsList[i]);
             }
             ComList.SelectedIndex = 0;
         }
@@ -146,8 +146,7 @@ namespace MEASapp
 
         public void RefreshStatusDesc()
         {
-            String StatusStr = "";
-            Dispatcher.BeginInvoke(new Action(() => StatusDesc.Content = StatusStr), null);
+            Dispatcher.BeginInvoke(new Action(() => StatusDesc.Content = ""), null);
         }
 
         public void RefreshDstlable(String dst)
@@ -206,8 +205,7 @@ namespace MEASapp
 
         private String RetPortListSelected()
         {
-            String selected = ComList.Text;
-            return selected;
+            return ComList.Text;
         }
 
         public void StopEstimateHandle()
